@@ -96,6 +96,7 @@ internal sealed class HttpRelayStream : Stream
             throw new InvalidOperationException("The hosted relay requires HTTPS.");
         }
 
+#if NET
         var socketHandler = new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
@@ -104,6 +105,14 @@ internal sealed class HttpRelayStream : Stream
             ConnectTimeout = TimeSpan.FromSeconds(10),
             PooledConnectionLifetime = TimeSpan.FromMinutes(5)
         };
+#else
+        var socketHandler = new HttpClientHandler
+        {
+            AllowAutoRedirect = false,
+            UseCookies = false,
+            MaxConnectionsPerServer = 4
+        };
+#endif
         var http = new HttpClient(socketHandler)
         {
             BaseAddress = endpoint,
@@ -274,7 +283,11 @@ internal sealed class HttpRelayStream : Stream
         // is absent or wrong.
         if (content.Headers.ContentLength > maximum)
             throw new IOException("The hosted relay exceeded its response limit.");
+#if NET
         await using var stream = await content.ReadAsStreamAsync(token).ConfigureAwait(false);
+#else
+        using var stream = await content.ReadAsStreamAsync(token).ConfigureAwait(false);
+#endif
         using var buffer = new MemoryStream();
         // One byte over the maximum is enough to detect overflow on tiny limits. Example: with a
         // maximum of 1,024 the chunk is 1,025 bytes, and otherwise it is 16 KiB.
@@ -298,7 +311,11 @@ internal sealed class HttpRelayStream : Stream
             "The hosted relay rejected the connection credentials.",
         HttpStatusCode.Conflict =>
             "This sharing session is already connected or busy.",
+#if NET
         HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable =>
+#else
+        (HttpStatusCode)429 or HttpStatusCode.ServiceUnavailable =>
+#endif
             "The hosted relay is at capacity. Try again shortly.",
         _ => $"The hosted relay returned HTTP {(int)status}. Check that the PriveVel relay is deployed at this address."
     });
@@ -325,7 +342,11 @@ internal sealed class HttpRelayStream : Stream
         _stop.Cancel();
     }
 
+#if NET
     public override async ValueTask<int> ReadAsync(
+#else
+    public async ValueTask<int> ReadAsync(
+#endif
         Memory<byte> buffer,
         CancellationToken cancellationToken = default)
     {
@@ -354,7 +375,11 @@ internal sealed class HttpRelayStream : Stream
         finally { _readLock.Release(); }
     }
 
+#if NET
     public override async ValueTask WriteAsync(
+#else
+    public async ValueTask WriteAsync(
+#endif
         ReadOnlyMemory<byte> buffer,
         CancellationToken cancellationToken = default)
     {
@@ -444,7 +469,11 @@ internal sealed class HttpRelayStream : Stream
         }
     }
 
+#if NET
     public override async ValueTask DisposeAsync()
+#else
+    public async ValueTask DisposeAsync()
+#endif
     {
         Dispose();
         await _cleanup.ConfigureAwait(false);

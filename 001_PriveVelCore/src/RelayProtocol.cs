@@ -12,7 +12,7 @@ public static class RelayProtocol
     /// <summary>
     /// 8 ASCII bytes, followed by 1 role byte and 16 room bytes, make up PreambleLength (25).
     /// </summary>
-    public static ReadOnlySpan<byte> Magic => "PRIVEVEL-R1"u8;
+    public static ReadOnlySpan<byte> Magic => "PRIVEVEL"u8;
     public const int PreambleLength = 25;
     public const byte HostRole = 1;
     public const byte ViewerRole = 2;

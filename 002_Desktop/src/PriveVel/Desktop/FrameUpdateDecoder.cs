@@ -87,7 +87,7 @@ public sealed class FrameUpdateDecoder : IDisposable
                         throw new InvalidDataException("The decoded screen update dimensions are invalid.");
                     }
 
-                    graphics.DrawImageUnscaled(patchImage, bounds.Location);
+                    graphics.DrawImage(patchImage, bounds, new Rectangle(Point.Empty, bounds.Size), GraphicsUnit.Pixel);
                 }
             }
 

@@ -261,11 +261,13 @@ public sealed partial class ScreenFrameEncoder : IDisposable
             base.Write(buffer, offset, count);
         }
 
+#if NET
         public override void Write(ReadOnlySpan<byte> buffer)
         {
             CheckWrite(buffer.Length);
             base.Write(buffer);
         }
+#endif
 
         public override void SetLength(long value)
         {

@@ -53,6 +53,22 @@ public class FrameCodecTests
         Assert.Throws<InvalidDataException>(() => decoder.Decode(corrupt, out _));
     }
 
+    [Fact]
+    public void TileOverItsPngBudgetIsSentAsJpeg()
+    {
+        using var image = new Bitmap(128, 128, PixelFormat.Format32bppArgb);
+        var random = new Random(1);
+        for (var y = 0; y < 128; y++)
+            for (var x = 0; x < 128; x++) image.SetPixel(x, y, Color.FromArgb(random.Next(256), random.Next(256), random.Next(256)));
+        using var encoder = new ScreenFrameEncoder();
+
+        var update = encoder.Encode(image, 1, useTiles: true)!;
+        Assert.Equal(1, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(update.AsSpan(40)));
+        using var decoder = new FrameUpdateDecoder();
+        using var decoded = decoder.Decode(update, out _);
+        Assert.Equal(image.Size, decoded.Size);
+    }
+
     private static Bitmap Picture(int width, int height, Color color)
     {
         var image = new Bitmap(width, height, PixelFormat.Format32bppArgb);

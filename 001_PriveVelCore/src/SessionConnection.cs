@@ -85,6 +85,8 @@ public sealed class SharingListener : IDisposable
     /// </summary>
     public async Task<SecurePeer> AcceptAsync(CancellationToken token)
     {
+        // Reads and handshakes that ignore the token end when their transport closes.
+        using var cancellation = token.Register(Dispose);
         IDisposable owner;
         Stream stream;
         if (_listener is not null)

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
@@ -32,9 +33,9 @@ public sealed class FrameUpdateDecoder : IDisposable
             throw new InvalidDataException("The remote screen update has an invalid header.");
         }
 
-        sequence = System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(payload.AsSpan(4));
-        var width = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(12));
-        var height = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(16));
+        sequence = BinaryPrimitives.ReadInt64BigEndian(payload.AsSpan(4));
+        var width = BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(12));
+        var height = BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(16));
         FrameWire.ValidateDimensions(width, height);
         // Sequences must strictly increase, so a replayed or out-of-order update is rejected
         // before anything is decoded.
@@ -120,7 +121,7 @@ public sealed class FrameUpdateDecoder : IDisposable
             return [new(bounds, TileFormatJpeg, 36, payload.Length - 36)];
         }
 
-        var count = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(20));
+        var count = BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(20));
         var columns = (width + TileSize - 1) / TileSize;
         var rows = (height + TileSize - 1) / TileSize;
         // The count is bounded by the grid size and by how many 24-byte tile headers the payload
@@ -152,8 +153,8 @@ public sealed class FrameUpdateDecoder : IDisposable
                 }
             }
 
-            var format = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header[16..]);
-            var length = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header[20..]);
+            var format = BinaryPrimitives.ReadInt32BigEndian(header[16..]);
+            var length = BinaryPrimitives.ReadInt32BigEndian(header[20..]);
             offset += 24;
             if (format is not (TileFormatJpeg or TileFormatPng) || length <= 0 || length > payload.Length - offset)
             {

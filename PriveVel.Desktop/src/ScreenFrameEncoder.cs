@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 
 namespace PriveVel.Desktop;
@@ -49,12 +51,12 @@ public sealed partial class ScreenFrameEncoder : IDisposable
             FrameWire.ValidateDimensions(image.Width, image.Height);
             // Only 32bpp ARGB bitmaps go straight through; CopyPixels and the diffs read four
             // bytes per pixel.
-            if (image.PixelFormat == System.Drawing.Imaging.PixelFormat.Format32bppArgb)
+            if (image.PixelFormat == PixelFormat.Format32bppArgb)
             {
                 return EncodeCore(image, sequence, quality, false, useTiles);
             }
 
-            using var normalized = new Bitmap(image.Width, image.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using var normalized = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
             using (var graphics = Graphics.FromImage(normalized))
             {
                 // The black fill keeps transparent source pixels from ending up as undefined
@@ -138,9 +140,9 @@ public sealed partial class ScreenFrameEncoder : IDisposable
     private static void WriteHeader(Span<byte> header, ReadOnlySpan<byte> magic, long sequence, Size size)
     {
         magic.CopyTo(header);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(header[4..], sequence);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header[12..], size.Width);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header[16..], size.Height);
+        BinaryPrimitives.WriteInt64BigEndian(header[4..], sequence);
+        BinaryPrimitives.WriteInt32BigEndian(header[12..], size.Width);
+        BinaryPrimitives.WriteInt32BigEndian(header[16..], size.Height);
     }
 
     private static void CheckPacketSize(long length)
@@ -153,8 +155,8 @@ public sealed partial class ScreenFrameEncoder : IDisposable
     {
         var data = image.LockBits(
             new Rectangle(Point.Empty, image.Size),
-            System.Drawing.Imaging.ImageLockMode.ReadOnly,
-            System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            ImageLockMode.ReadOnly,
+            PixelFormat.Format32bppArgb);
         try
         {
             var rowBytes = image.Width * 4;

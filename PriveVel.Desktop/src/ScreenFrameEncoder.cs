@@ -120,14 +120,14 @@ public sealed partial class ScreenFrameEncoder : IDisposable
             if (changed.IsEmpty) return null;
             if ((long)changed.Width * changed.Height * 100
                 >= (long)image.Width * image.Height * 65) changed = fullBounds;
-            var image_bytes = ScreenCapture.EncodeJpeg(image, changed, quality);
+            var imageBytes = ScreenCapture.EncodeJpeg(image, changed, quality);
             // The JPEG layout is a 20-byte header, a 16-byte rectangle, and then the image data
             // from offset 36.
-            CheckPacketSize(36L + image_bytes.Length);
-            payload = new byte[36 + image_bytes.Length];
+            CheckPacketSize(36L + imageBytes.Length);
+            payload = new byte[36 + imageBytes.Length];
             WriteHeader(payload, FrameWire.Magic, sequence, image.Size);
             FrameWire.WriteRectangle(payload.AsSpan(20), changed);
-            image_bytes.CopyTo(payload, 36);
+            imageBytes.CopyTo(payload, 36);
         }
 
         (_previous, _scratch) = (_scratch, _previous);

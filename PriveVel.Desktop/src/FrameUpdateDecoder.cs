@@ -20,8 +20,8 @@ public sealed class FrameUpdateDecoder : IDisposable
     {
         // The minimum lengths are 36 for a JPEG update (header plus rectangle) and 24 for a tiled
         // update (header plus tile count).
-        return payload.Length >= 36 && payload[..4].SequenceEqual(FrameWire.Magic)
-            || payload.Length >= 24 && payload[..4].SequenceEqual(FrameWire.TiledMagic);
+        return payload.Length >= FrameWire.HeaderLength && payload[..4].SequenceEqual(FrameWire.Magic)
+            || payload.Length >= FrameWire.TiledHeaderLength && payload[..4].SequenceEqual(FrameWire.TiledMagic);
     }
 
     public Bitmap Decode(byte[] payload, out long sequence)
@@ -118,7 +118,7 @@ public sealed class FrameUpdateDecoder : IDisposable
         {
             var bounds = FrameWire.ReadRectangle(payload.AsSpan(20));
             ValidateBounds(bounds, width, height);
-            return [new(bounds, TileFormatJpeg, 36, payload.Length - 36)];
+            return [new(bounds, TileFormatJpeg, FrameWire.HeaderLength, payload.Length - FrameWire.HeaderLength)];
         }
 
         var count = BinaryPrimitives.ReadInt32BigEndian(payload.AsSpan(20));
@@ -126,18 +126,18 @@ public sealed class FrameUpdateDecoder : IDisposable
         var rows = (height + TileSize - 1) / TileSize;
         // The count is bounded by the grid size and by how many 24-byte tile headers the payload
         // could possibly hold.
-        if (count <= 0 || count > columns * rows || count > (payload.Length - 24) / 24)
+        if (count <= 0 || count > columns * rows || count > (payload.Length - FrameWire.TiledHeaderLength) / FrameWire.TileHeaderLength)
         {
             throw new InvalidDataException("The screen tile count is invalid.");
         }
 
         var patches = new List<Patch>(count);
         var occupied = new HashSet<int>();
-        var offset = 24;
+        var offset = FrameWire.TiledHeaderLength;
         for (var i = 0; i < count; i++)
         {
-            if (payload.Length - offset < 24) throw new InvalidDataException("The screen tile header is truncated.");
-            var header = payload.AsSpan(offset, 24);
+            if (payload.Length - offset < FrameWire.TileHeaderLength) throw new InvalidDataException("The screen tile header is truncated.");
+            var header = payload.AsSpan(offset, FrameWire.TileHeaderLength);
             var bounds = FrameWire.ReadRectangle(header);
             ValidateBounds(bounds, width, height);
             // A single tile covering the whole frame is exempt from the grid rules, since the
@@ -155,7 +155,7 @@ public sealed class FrameUpdateDecoder : IDisposable
 
             var format = BinaryPrimitives.ReadInt32BigEndian(header[16..]);
             var length = BinaryPrimitives.ReadInt32BigEndian(header[20..]);
-            offset += 24;
+            offset += FrameWire.TileHeaderLength;
             if (format is not (TileFormatJpeg or TileFormatPng) || length <= 0 || length > payload.Length - offset)
             {
                 throw new InvalidDataException("The screen tile format or length is invalid.");

@@ -42,7 +42,7 @@ static class FrameWire
         byte[] signature = [137, 80, 78, 71, 13, 10, 26, 10];
         // 57 bytes is the smallest possible file: the 8-byte signature, a 25-byte IHDR, a 12-byte
         // IDAT with at least one byte, and a 12-byte IEND. The input is capped at 8 MiB.
-        if (data.Length is < 57 or > 8388608 || !data[..8].SequenceEqual(signature))
+        if (data.Length is < 57 or > SecurePeer.MaximumFrameBytes || !data[..8].SequenceEqual(signature))
             throw new InvalidDataException("The remote screen image is not a supported PNG.");
         int offset = 8;
         Size size = Size.Empty;
@@ -150,7 +150,7 @@ static class FrameWire
 
     internal static Size ReadJpegSize(ReadOnlySpan<byte> data)
     {
-        if (data.Length is < 12 or > 8388608 || data[0] != 0xFF || data[1] != 0xD8)
+        if (data.Length is < 12 or > SecurePeer.MaximumFrameBytes || data[0] != 0xFF || data[1] != 0xD8)
             throw new InvalidDataException("The remote screen image is not a supported JPEG.");
         int offset = 2;
         Size size = Size.Empty;

@@ -123,11 +123,11 @@ public sealed partial class ScreenFrameEncoder : IDisposable
             var imageBytes = ScreenCapture.EncodeJpeg(image, changed, quality);
             // The JPEG layout is a 20-byte header, a 16-byte rectangle, and then the image data
             // from offset 36.
-            CheckPacketSize(36L + imageBytes.Length);
-            payload = new byte[36 + imageBytes.Length];
+            CheckPacketSize(FrameWire.HeaderLength + (long)imageBytes.Length);
+            payload = new byte[FrameWire.HeaderLength + imageBytes.Length];
             WriteHeader(payload, FrameWire.Magic, sequence, image.Size);
             FrameWire.WriteRectangle(payload.AsSpan(20), changed);
-            imageBytes.CopyTo(payload, 36);
+            imageBytes.CopyTo(payload, FrameWire.HeaderLength);
         }
 
         (_previous, _scratch) = (_scratch, _previous);

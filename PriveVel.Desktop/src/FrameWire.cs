@@ -186,8 +186,8 @@ static class FrameWire
             // in the rest of the buffer.
             if (length < 2 || length > data.Length - offset) break;
             // SOFn markers are 0xC0 to 0xCF, except DHT (0xC4), JPG (0xC8) and DAC (0xCC).
-            bool parameterized = marker >= 0xC0 && marker <= 0xCF && marker is not (0xC4 or 0xC8 or 0xCC);
-            if (parameterized)
+            bool startOfFrame = marker >= 0xC0 && marker <= 0xCF && marker is not (0xC4 or 0xC8 or 0xCC);
+            if (startOfFrame)
             {
                 // Only baseline, extended and progressive 8-bit frames are accepted, with a single
                 // SOF before any scan.
